@@ -57,9 +57,9 @@ namespace TorreRio
                 session["OSMajorVersion"] = System.Environment.OSVersion.Version.Major.ToString();
                 session["OSMinorVersion"] = System.Environment.OSVersion.Version.Minor.ToString();
 
-                // The minor check applies at every major value, so 6.1 and 6.2 give "1" while 10.0
-                // gives "0" because its minor is 0.
-                if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 1)
+                // The whole version is compared, so 6.1 (Windows 7) and every later one, 10.0 too,
+                // give "1".
+                if (System.Environment.OSVersion.Version >= new Version(6, 1))
                 {
                     session["CAN_ENABLE_IIS_AUTOMATICALLY"] = "1";
                 }
@@ -69,8 +69,8 @@ namespace TorreRio
                 }
 
 
-                // At most one OSVersion value is set; any other major version, such as 6.0 or 10,
-                // leaves the property untouched.
+                // At most one OSVersion value is set; 6.2 and every later version, 10.0 too, give
+                // W8OrHigher, and any other version, such as 6.0, leaves the property untouched.
                 if (System.Environment.OSVersion.Version.Major == 5)
                 {
                     session["OSVersion"] = "XP_OrServer2003";
@@ -79,7 +79,7 @@ namespace TorreRio
                 {
                     session["OSVersion"] = "W7_Or_Server2008R2";
                 }
-                if (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor >= 2)
+                if (System.Environment.OSVersion.Version >= new Version(6, 2))
                 {
                     session["OSVersion"] = "W8OrHigher";
                 }
