@@ -5,14 +5,10 @@ using Microsoft.Deployment.WindowsInstaller;
 
 namespace TorreRio
 {
-    /// <summary>
-    /// Does the installer's part: NAME=value sets a property, any other word runs that custom action.
-    /// </summary>
+    /// <summary>Does the installer's part: NAME=value sets a property, any other word runs that custom action.</summary>
     public static class Program
     {
-        /// <summary>
-        /// Goes through the arguments in order, then prints every property.
-        /// </summary>
+        /// <summary>Goes through the arguments in order, then prints every property.</summary>
         public static void Main(string[] args)
         {
             Session session = new Session();

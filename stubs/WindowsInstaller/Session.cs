@@ -7,41 +7,29 @@ using System.IO;
 
 namespace Microsoft.Deployment.WindowsInstaller
 {
-    /// <summary>
-    /// What a custom action tells the installer.
-    /// </summary>
+    /// <summary>What a custom action tells the installer.</summary>
     public enum ActionResult
     {
         Success,
         Failure
     }
 
-    /// <summary>
-    /// Marks a method that the installer can run as a custom action.
-    /// </summary>
+    /// <summary>Marks a method that the installer can run as a custom action.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class CustomActionAttribute : Attribute
     {
     }
 
-    /// <summary>
-    /// The running install: its property table and its log.
-    /// </summary>
+    /// <summary>The running install: its property table and its log.</summary>
     public class Session
     {
-        /// <summary>
-        /// The property table, by name.
-        /// </summary>
+        /// <summary>The property table, by name.</summary>
         public readonly SortedDictionary<string, string> Properties = new SortedDictionary<string, string>();
 
-        /// <summary>
-        /// Where Log writes: standard output unless the host sets another writer.
-        /// </summary>
+        /// <summary>Where Log writes: standard output unless the host sets another writer.</summary>
         public TextWriter LogWriter = Console.Out;
 
-        /// <summary>
-        /// A property's value; a property never set reads as "".
-        /// </summary>
+        /// <summary>A property's value; a property never set reads as "".</summary>
         public string this[string property]
         {
             get
@@ -55,9 +43,7 @@ namespace Microsoft.Deployment.WindowsInstaller
             }
         }
 
-        /// <summary>
-        /// Writes a line to the install's log.
-        /// </summary>
+        /// <summary>Writes a line to the install's log.</summary>
         public void Log(string msg)
         {
             LogWriter.WriteLine(msg);

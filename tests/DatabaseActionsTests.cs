@@ -1,0 +1,48 @@
+using System.IO;
+using Microsoft.Deployment.WindowsInstaller;
+using Xunit;
+
+namespace TorreRio
+{
+    /// <summary>
+    /// The actions that talk to SQL Server, each test against its own SQL Server stand-in.
+    /// </summary>
+    public class DatabaseActionsTests
+    {
+        readonly SqlServer server = new SqlServer(new[] { "sa=Secret1", "reader=Secret2" });
+        readonly string strServerName;
+
+        public DatabaseActionsTests()
+        {
+            strServerName = "127.0.0.1," + server.Start(0);
+        }
+
+        Session Connect(string strUser, string strPassword)
+        {
+            Session session = new Session();
+            session.LogWriter = new StringWriter();
+            session["SQLSERVERNAME"] = strServerName;
+            session["SQLUSERNAME"] = strUser;
+            session["SQLPASSWORD"] = strPassword;
+            return session;
+        }
+
+        [Fact]
+        public void CheckDBConnectionFindsNoDatabaseAndTheLoginsRights()
+        {
+            Session session = Connect("sa", "Secret1");
+            Assert.Equal(ActionResult.Success, CustomActions.CheckDBConnection(session));
+            Assert.Equal("NO_DB_EXISTS", session["CHECKDB_VALUE"]);
+            Assert.Equal("OK", session["DB_PERMISSSIONS"]);
+
+            session = Connect("reader", "Secret2");
+            CustomActions.CheckDBConnection(session);
+            Assert.Equal("NOK", session["DB_PERMISSSIONS"]);
+
+            session = Connect("sa", "wrong");
+            Assert.Equal(ActionResult.Success, CustomActions.CheckDBConnection(session));
+            Assert.Equal("COULD_NOT_CONNECT", session["CHECKDB_VALUE"]);
+            Assert.Contains("Login failed for user 'sa'.", session["CHECKDB_ERROR_MESSAGE"]);
+        }
+    }
+}
