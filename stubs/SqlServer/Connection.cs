@@ -18,7 +18,9 @@ namespace TorreRio
         Database database;
         List<string> tokens;
         int iNext;
-        List<Tuple<string[], object[]>> results;
+        BinaryWriter reply;
+        Dictionary<string, object> variables;
+        string strError;
 
         public Connection(SqlServer server)
         {
@@ -56,58 +58,12 @@ namespace TorreRio
             return message.Skip(1 + BitConverter.ToUInt16(message, 1 + at)).Take(2 * BitConverter.ToUInt16(message, 3 + at)).ToArray();
         }
 
-        /// <summary>Runs a batch and writes its result sets; an error comes after the results made before it.</summary>
+        /// <summary>Runs a batch; its result sets are written as its SELECTs run.</summary>
         public void Run(string sql, BinaryWriter reply)
         {
-            results = new List<Tuple<string[], object[]>>();
-            SqlError error = null;
-            try
-            {
-                Execute(sql);
-            }
-            catch (SqlError e)
-            {
-                error = e;
-            }
-            for (int i = 0; i < results.Count; i++)
-            {
-                string[] names = results[i].Item1;
-                object[] values = results[i].Item2;
-                reply.Write((byte)0x81);
-                reply.Write((ushort)names.Length);
-                for (int iColumn = 0; iColumn < names.Length; iColumn++)
-                {
-                    // Nullable INTN, or NVARCHAR(4000) with a collation.
-                    reply.Write(0);
-                    reply.Write((ushort)1);
-                    reply.Write(values[iColumn] is int ? new byte[] { 0x26, 4 } : new byte[] { 0xE7, 0x40, 0x1F, 9, 4, 0xD0, 0, 0x34 });
-                    SqlServer.Text(reply, names[iColumn], false);
-                }
-                reply.Write((byte)0xD1);
-                foreach (object value in values)
-                {
-                    if (value is int)
-                    {
-                        reply.Write((byte)4);
-                        reply.Write((int)value);
-                    }
-                    else
-                    {
-                        byte[] text = value == null ? new byte[0] : Encoding.Unicode.GetBytes((string)value);
-                        reply.Write((ushort)(value == null ? 0xFFFF : text.Length));
-                        reply.Write(text);
-                    }
-                }
-                SqlServer.Done(reply, i + 1 < results.Count || error != null ? 0x11 : 0x10, 1);
-            }
-            if (error != null)
-            {
-                throw error;
-            }
-            if (results.Count == 0)
-            {
-                SqlServer.Done(reply, 0, 0);
-            }
+            this.reply = reply;
+            Execute(sql);
+            SqlServer.Done(reply, 0, 0);
         }
 
         void Execute(string sql)
@@ -119,7 +75,17 @@ namespace TorreRio
             {
                 throw Syntax();
             }
-            batch();
+            // A batch run by EXEC sees none of its caller's variables.
+            Dictionary<string, object> outer = variables;
+            variables = SqlServer.Map<object>();
+            try
+            {
+                batch();
+            }
+            finally
+            {
+                variables = outer;
+            }
         }
 
         SqlError Syntax()
@@ -137,11 +103,14 @@ namespace TorreRio
             return false;
         }
 
-        void Expect(string word)
+        void Expect(params string[] words)
         {
-            if (!Accept(word))
+            foreach (string word in words)
             {
-                throw Syntax();
+                if (!Accept(word))
+                {
+                    throw Syntax();
+                }
             }
         }
 
@@ -152,6 +121,68 @@ namespace TorreRio
                 throw Syntax();
             }
             return tokens[iNext++];
+        }
+
+        string Name()
+        {
+            string word = Next();
+            return word.StartsWith("[") ? word.Substring(1, word.Length - 2).Replace("]]", "]") : word;
+        }
+
+        object Variable(string name)
+        {
+            object value;
+            if (!variables.TryGetValue(name, out value))
+            {
+                throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".");
+            }
+            return value;
+        }
+
+        /// <summary>Writes a result set of one row, then DONE with more to follow.</summary>
+        void Write(List<string> names, object[] values)
+        {
+            reply.Write((byte)0x81);
+            reply.Write((ushort)values.Length);
+            for (int iColumn = 0; iColumn < values.Length; iColumn++)
+            {
+                // Nullable INTN, or NVARCHAR(4000) with a collation.
+                reply.Write(0);
+                reply.Write((ushort)1);
+                reply.Write(values[iColumn] is int ? new byte[] { 0x26, 4 } : new byte[] { 0xE7, 0x40, 0x1F, 9, 4, 0xD0, 0, 0x34 });
+                SqlServer.Text(reply, names[iColumn], false);
+            }
+            reply.Write((byte)0xD1);
+            foreach (object value in values)
+            {
+                if (value is int)
+                {
+                    reply.Write((byte)4);
+                    reply.Write((int)value);
+                }
+                else
+                {
+                    byte[] text = value == null ? new byte[0] : Encoding.Unicode.GetBytes((string)value);
+                    reply.Write((ushort)(value == null ? 0xFFFF : text.Length));
+                    reply.Write(text);
+                }
+            }
+            SqlServer.Done(reply, 0x11, 1);
+        }
+
+        static object Id(Dictionary<string, Principal> principals, object name)
+        {
+            Principal found;
+            return principals.TryGetValue((string)name, out found) ? (object)found.Id : null;
+        }
+
+        /// <summary>Only a login with every right may change the server's state.</summary>
+        void Require(int number, string message)
+        {
+            if (!login.Sysadmin)
+            {
+                throw new SqlError(number, message);
+            }
         }
 
         /// <summary>Statements up to END or the end of the batch.</summary>
@@ -170,6 +201,43 @@ namespace TorreRio
 
         Action Statement()
         {
+            if (Accept("BEGIN"))
+            {
+                Expect("TRY");
+                Action body = Block();
+                Expect("END", "TRY", "BEGIN", "CATCH");
+                Action handler = Block();
+                Expect("END", "CATCH");
+                return () =>
+                {
+                    try
+                    {
+                        body();
+                    }
+                    catch (SqlError e)
+                    {
+                        strError = e.Message;
+                        handler();
+                        strError = null;
+                    }
+                };
+            }
+            if (Accept("DECLARE"))
+            {
+                string variable = Next();
+                Next();
+                if (Accept("("))
+                {
+                    Next();
+                    Expect(")");
+                }
+                return () => variables[variable] = null;
+            }
+            if (Accept("EXEC"))
+            {
+                Func<object> sql = Value();
+                return () => Execute((string)sql());
+            }
             if (Accept("IF"))
             {
                 Func<object> condition = Condition();
@@ -179,15 +247,79 @@ namespace TorreRio
             }
             if (Accept("SELECT"))
             {
+                if (iNext + 1 < tokens.Count && tokens[iNext + 1] == "=" && tokens[iNext].StartsWith("@"))
+                {
+                    string variable = Next();
+                    iNext++;
+                    Func<object> value = Condition();
+                    return () =>
+                    {
+                        Variable(variable);
+                        variables[variable] = value();
+                    };
+                }
                 List<string> names = new List<string>();
                 List<Func<object>> columns = new List<Func<object>>();
                 do
                 {
                     columns.Add(Condition());
-                    names.Add(Accept("AS") ? Next() : "");
+                    names.Add(Accept("AS") ? Name() : "");
                 }
                 while (Accept(","));
-                return () => results.Add(Tuple.Create(names.ToArray(), columns.Select(column => column()).ToArray()));
+                return () => Write(names, columns.Select(column => column()).ToArray());
+            }
+            if (Accept("CREATE"))
+            {
+                if (Accept("DATABASE"))
+                {
+                    string name = Name();
+                    return () =>
+                    {
+                        Require(262, "CREATE DATABASE permission denied in database 'master'.");
+                        if (server.Databases.ContainsKey(name))
+                        {
+                            throw new SqlError(1801, "Database '" + name + "' already exists. Choose a different database name.");
+                        }
+                        server.AddDatabase(name);
+                    };
+                }
+                if (Accept("LOGIN"))
+                {
+                    string name = Name();
+                    Expect("FROM", "WINDOWS");
+                    return () =>
+                    {
+                        Require(15247, "User does not have permission to perform this action.");
+                        if (server.Logins.ContainsKey(name))
+                        {
+                            throw new SqlError(15025, "The server principal '" + name + "' already exists.");
+                        }
+                        server.AddLogin(name, null, false);
+                    };
+                }
+                Expect("USER");
+                string user = Name();
+                Expect("FOR", "LOGIN");
+                string loginName = Name();
+                return () =>
+                {
+                    Require(15247, "User does not have permission to perform this action.");
+                    database.Users[user] = new Principal { Name = user, Id = database.Users.Count + 5, Login = loginName };
+                    Console.WriteLine("Created user " + user + " for login " + loginName + " in database " + database.Name);
+                };
+            }
+            if (Accept("ALTER"))
+            {
+                Expect("ROLE");
+                string role = Name();
+                Expect("ADD", "MEMBER");
+                string member = Name();
+                return () =>
+                {
+                    Require(15151, "Cannot alter the role '" + role + "', because it does not exist or you do not have permission.");
+                    database.Users[member].Roles.Add(role);
+                    Console.WriteLine("Added user " + member + " to role " + role + " in database " + database.Name);
+                };
             }
             throw Syntax();
         }
@@ -207,10 +339,10 @@ namespace TorreRio
         /// <summary>A value, or a comparison with = (false where either side is NULL) or IS [NOT] NULL.</summary>
         Func<object> Comparison()
         {
-            Func<object> left = Value();
+            Func<object> left = Sum();
             if (Accept("="))
             {
-                Func<object> right = Value();
+                Func<object> right = Sum();
                 return () =>
                 {
                     object a = left();
@@ -222,6 +354,22 @@ namespace TorreRio
                 bool bNot = Accept("NOT");
                 Expect("NULL");
                 return () => (left() == null) != bNot;
+            }
+            return left;
+        }
+
+        /// <summary>Values joined by + into a text, which is NULL where any of them is.</summary>
+        Func<object> Sum()
+        {
+            Func<object> left = Value();
+            while (Accept("+"))
+            {
+                Func<object> first = left, second = Value();
+                left = () =>
+                {
+                    object a = first(), b = second();
+                    return a == null || b == null ? null : (string)a + (string)b;
+                };
             }
             return left;
         }
@@ -244,6 +392,10 @@ namespace TorreRio
             if (int.TryParse(word, out iNumber))
             {
                 return () => iNumber;
+            }
+            if (word.StartsWith("@"))
+            {
+                return () => Variable(word);
             }
             if (word.Equals("NULL", StringComparison.OrdinalIgnoreCase))
             {
@@ -281,6 +433,14 @@ namespace TorreRio
                 case "HAS_PERMS_BY_NAME":
                     // Only the two rights that the installer asks for, ALTER ANY LOGIN and CREATE DATABASE.
                     return () => login.Sysadmin ? 1 : 0;
+                case "SUSER_ID":
+                    return () => Id(server.Logins, arguments[0]());
+                case "DATABASE_PRINCIPAL_ID":
+                    return () => Id(database.Users, arguments[0]());
+                case "QUOTENAME":
+                    return () => "[" + ((string)arguments[0]()).Replace("]", "]]") + "]";
+                case "ERROR_MESSAGE":
+                    return () => strError;
             }
             throw new SqlError(195, "'" + word + "' is not a recognized built-in function name.");
         }

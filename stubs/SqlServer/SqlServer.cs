@@ -23,11 +23,16 @@ namespace TorreRio
 
         /// <summary>A login with every server right.</summary>
         public bool Sysadmin;
+
+        /// <summary>A user's login, and the roles that it is a member of.</summary>
+        public string Login;
+        public HashSet<string> Roles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>A database and its users.</summary>
     public class Database
     {
+        public string Name;
         public int Id;
         public Dictionary<string, Principal> Users = SqlServer.Map<Principal>();
     }
@@ -95,7 +100,7 @@ namespace TorreRio
         /// <summary>Adds a database, and a login (a Windows login has no password).</summary>
         public void AddDatabase(string name)
         {
-            Databases[name] = new Database { Id = Databases.Count + 1 };
+            Databases[name] = new Database { Name = name, Id = Databases.Count + 1 };
             Console.WriteLine("Created database " + name);
         }
 

@@ -1,0 +1,8 @@
+BEGIN TRY
+    IF DB_ID('SQLSpreads25') IS NULL
+        CREATE DATABASE SQLSpreads25
+    SELECT 'TRUE' AS ReturnValue, '' AS ErrorMessage
+END TRY
+BEGIN CATCH
+    SELECT 'FALSE' AS ReturnValue, ERROR_MESSAGE() AS ErrorMessage
+END CATCH

@@ -1,0 +1,14 @@
+<TAG_WILL_BE_REPLACED><PARAMETERS_TAG></TAG_WILL_BE_REPLACED>
+DECLARE @LoginName NVARCHAR(MAX)
+SELECT @LoginName = @DomainName + '\' + @IISMachineName + '$'
+BEGIN TRY
+    IF SUSER_ID(@LoginName) IS NULL
+        EXEC('CREATE LOGIN ' + QUOTENAME(@LoginName) + ' FROM WINDOWS')
+    IF DATABASE_PRINCIPAL_ID(@LoginName) IS NULL
+        EXEC('CREATE USER ' + QUOTENAME(@LoginName) + ' FOR LOGIN ' + QUOTENAME(@LoginName))
+    EXEC('ALTER ROLE db_owner ADD MEMBER ' + QUOTENAME(@LoginName))
+    SELECT 'TRUE' AS ReturnValue, '' AS ErrorMessage
+END TRY
+BEGIN CATCH
+    SELECT 'FALSE' AS ReturnValue, ERROR_MESSAGE() AS ErrorMessage
+END CATCH
