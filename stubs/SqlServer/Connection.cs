@@ -304,7 +304,7 @@ namespace TorreRio
                 return () =>
                 {
                     Require(15247, "User does not have permission to perform this action.");
-                    database.Users[user] = new Principal { Name = user, Id = database.Users.Count + 5, Login = loginName };
+                    database.Users[user] = new Principal { Id = database.Users.Count + 5, Login = loginName };
                     Console.WriteLine("Created user " + user + " for login " + loginName + " in database " + database.Name);
                 };
             }

@@ -14,8 +14,7 @@ namespace TorreRio
     /// <summary>A login of the server, or a user of a database.</summary>
     public class Principal
     {
-        /// <summary>Its name and its id.</summary>
-        public string Name;
+        /// <summary>Its id.</summary>
         public int Id;
 
         /// <summary>A SQL login's password; null for a Windows login.</summary>
@@ -106,7 +105,7 @@ namespace TorreRio
 
         public void AddLogin(string name, string password, bool bSysadmin)
         {
-            Logins[name] = new Principal { Name = name, Id = Logins.Count + 1, Password = password, Sysadmin = bSysadmin };
+            Logins[name] = new Principal { Id = Logins.Count + 1, Password = password, Sysadmin = bSysadmin };
             Console.WriteLine("Created " + (password == null ? "Windows" : "SQL") + " login " + name + (bSysadmin ? " with every right" : ""));
         }
 
