@@ -491,43 +491,51 @@ namespace TorreRio
             SqlConnection sqlCnn = new SqlConnection();
             SqlCommand sqlCmd = new SqlCommand();
 
-            // Open the database connection
-            sqlCnn.ConnectionString = strConnectionString;
-            sqlCnn.Open();
-
-            // Populate the SqlCommand object.
-            sqlCmd.Connection = sqlCnn;
-            sqlCmd.CommandType = System.Data.CommandType.Text;
-            sqlCmd.CommandText = strSQL;
-
-
-            // Executes SQL statement and closes the connection.
-            SqlDataReader dr = null;
-
-            dr = sqlCmd.ExecuteReader();
-
-
-            // Each script is expected to end with a row holding ReturnValue and ErrorMessage; no
-            // row, or ReturnValue of TRUE, counts as success.
-            if (dr.Read())
+            try
             {
-                // The check is case sensitive, so only the exact text TRUE counts as success.
-                if (dr["ReturnValue"].ToString() != "TRUE")
+                // Open the database connection
+                sqlCnn.ConnectionString = strConnectionString;
+                sqlCnn.Open();
+
+                // Populate the SqlCommand object.
+                sqlCmd.Connection = sqlCnn;
+                sqlCmd.CommandType = System.Data.CommandType.Text;
+                sqlCmd.CommandText = strSQL;
+
+
+                // Executes SQL statement and closes the connection.
+                SqlDataReader dr = null;
+
+                dr = sqlCmd.ExecuteReader();
+
+
+                // Each script is expected to end with a row holding ReturnValue and ErrorMessage; no
+                // row, or ReturnValue of TRUE, counts as success.
+                if (dr.Read())
                 {
-                    // ErrorMessage is passed back through the ref parameter, and CreateDB(Session)
-                    // writes it to the installer log.
-                    strErrorMsg = dr["ErrorMessage"].ToString();
-                    dr.Close();
-                    sqlCnn.Close();
-                    return false;
+                    // The check is case sensitive, so only the exact text TRUE counts as success.
+                    if (dr["ReturnValue"].ToString() != "TRUE")
+                    {
+                        // ErrorMessage is passed back through the ref parameter, and CreateDB(Session)
+                        // writes it to the installer log.
+                        strErrorMsg = dr["ErrorMessage"].ToString();
+                        dr.Close();
+                        sqlCnn.Close();
+                        return false;
+                    }
+
                 }
 
+                sqlCnn.Close();
+                dr.Close();
+
+                return true;
             }
-
-            sqlCnn.Close();
-            dr.Close();
-
-            return true;
+            finally
+            {
+                // Also on an exception, so neither the connection nor its reader stays open.
+                sqlCnn.Close();
+            }
         }
 
 
