@@ -284,10 +284,10 @@ namespace TorreRio
                 // Source=srv;Initial Catalog=db;...", so "srv" becomes SQLSERVERNAME; if
                 // web.config has no SSDataModel entry, DBCONN stays empty and the index [1]
                 // throws.
-                string strUser = DBCONN.Split(';')[0].Split('=')[1];
-                string strDomain = DBCONN.Split(';')[1].Split('=')[1];
+                string strServerName = DBCONN.Split(';')[0].Split('=')[1];
+                string strDatabaseName = DBCONN.Split(';')[1].Split('=')[1];
 
-                session["SQLSERVERNAME"] = strUser;
+                session["SQLSERVERNAME"] = strServerName;
                 session["IIS_PORT"] = IIS_PORT;
                 session["IIS_IP"] = IIS_IP;
                 session["IIS_HEADER"] = IIS_HEADER;
@@ -556,7 +556,7 @@ namespace TorreRio
         public static void ReadConfigValues(string strInstalldir, ref string strDBConnection, ref string strIIS_PORT, ref string strIIS_IP, ref string strIIS_HEADER)
         {
 
-            string strFilePath = "";
+            string strConfigXml = "";
             XmlDocument doc = new XmlDocument();
             // With no resolver set, no outside DTDs or entities are fetched while web.config is
             // parsed.
@@ -565,9 +565,9 @@ namespace TorreRio
 
             // The path is built by plain joining, so INSTALLDIR is expected to have no trailing
             // backslash; a doubled one is still accepted by Windows.
-            strFilePath = File.ReadAllText(strInstalldir + "\\web.config");
+            strConfigXml = File.ReadAllText(strInstalldir + "\\web.config");
 
-            doc.LoadXml(strFilePath);
+            doc.LoadXml(strConfigXml);
 
             // Each value is set only when its node exists; otherwise the caller's ref value stays
             // as it was.
