@@ -53,7 +53,7 @@ namespace TorreRio
         {
             try
             {
-                session["DEFAULTUSER"] = System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString();
+                session["DEFAULTUSER"] = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
                 session["OSMajorVersion"] = System.Environment.OSVersion.Version.Major.ToString();
                 session["OSMinorVersion"] = System.Environment.OSVersion.Version.Minor.ToString();
 
@@ -160,7 +160,7 @@ namespace TorreRio
                         // Both rights are needed: ALTER ANY LOGIN for the logins made by
                         // CreateUsers.sql and CREATE DATABASE for CreateDatabase.sql; the result
                         // is 1 only if both hold.
-                        sqlCmd.CommandText = "SELECT CASE WHEN HAS_PERMS_BY_NAME(null, null, 'ALTER ANY LOGIN') = 1 AND HAS_PERMS_BY_NAME(null, 'DATABASE', 'CREATE DATABASE') = 1 THEN 1 ELSE 0 END AS Result"; ;
+                        sqlCmd.CommandText = "SELECT CASE WHEN HAS_PERMS_BY_NAME(null, null, 'ALTER ANY LOGIN') = 1 AND HAS_PERMS_BY_NAME(null, 'DATABASE', 'CREATE DATABASE') = 1 THEN 1 ELSE 0 END AS Result";
                         dr = sqlCmd.ExecuteReader();
 
 
@@ -416,11 +416,11 @@ namespace TorreRio
             {
                 // Bindings have the form IP:port:host, e.g. ":80:" splits into an empty IP, "80"
                 // and an empty host.
-                string[] sd = binding.ToString().Split(':');
+                string[] bindingParts = binding.ToString().Split(':');
 
-                string IP = sd[0];
-                string port = sd[1];
-                string host = sd[2];
+                string IP = bindingParts[0];
+                string port = bindingParts[1];
+                string host = bindingParts[2];
 
             }
 
@@ -504,9 +504,7 @@ namespace TorreRio
 
 
                 // Executes SQL statement and closes the connection.
-                SqlDataReader dr = null;
-
-                dr = sqlCmd.ExecuteReader();
+                SqlDataReader dr = sqlCmd.ExecuteReader();
 
 
                 // Each script is expected to end with a row holding ReturnValue and ErrorMessage; no
